@@ -7,13 +7,13 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading.Tasks;
 using Windows.Graphics.Imaging;
 
@@ -55,7 +55,7 @@ namespace Windows.Media.Ocr
             string code;
             try { code = CultureInfo.GetCultureInfo(language.LanguageTag).ThreeLetterISOLanguageName; }
             catch (CultureNotFoundException) { return null; }
-            try { return Run("--list-langs").Split('\n').Any(l => l.Trim() == code) ? new OcrEngine(code) : null; }
+            try { return Encoding.UTF8.GetString(Tool.Run("tesseract", "--list-langs")).Split('\n').Any(l => l.Trim() == code) ? new OcrEngine(code) : null; }
             catch (System.ComponentModel.Win32Exception) { return null; }
         }
 
@@ -85,28 +85,11 @@ namespace Windows.Media.Ocr
                     image.UnlockBits(data);
                     image.Save(png, ImageFormat.Png);
                 }
-                var lines = Run("\"" + png + "\" stdout -l " + language).Split('\n')
+                var lines = Encoding.UTF8.GetString(Tool.Run("tesseract", "\"" + png + "\" stdout -l " + language)).Split('\n')
                     .Select(l => l.Trim()).Where(l => l.Length > 0).Select(l => new OcrLine(l)).ToList();
                 return new OcrResult(lines);
             }
             finally { File.Delete(png); }
         });
-
-        private static string Run(string arguments)
-        {
-            var start = new ProcessStartInfo("tesseract", arguments)
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
-                StandardOutputEncoding = System.Text.Encoding.UTF8
-            };
-            using (var process = Process.Start(start))
-            {
-                var error = process.StandardError.ReadToEndAsync();
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                if (process.ExitCode != 0) throw new InvalidOperationException("tesseract: " + error.Result.Trim());
-                return output;
-            }
-        }
     }
 }

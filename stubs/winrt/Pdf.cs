@@ -8,7 +8,6 @@
  * that poppler cannot open, such as a damaged or password-protected PDF, throws.
  */
 using System;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Text;
@@ -75,7 +74,7 @@ namespace Windows.Data.Pdf
 
         public static Task<PdfDocument> LoadFromFileAsync(StorageFile file) => Task.Run(() =>
         {
-            string info = Encoding.UTF8.GetString(Poppler.Run("pdfinfo", "\"" + file.Path + "\""));
+            string info = Encoding.UTF8.GetString(Tool.Run("pdfinfo", "\"" + file.Path + "\""));
             return new PdfDocument(file.Path, uint.Parse(Regex.Match(info, @"^Pages:\s+(\d+)", RegexOptions.Multiline).Groups[1].Value));
         });
 
@@ -86,7 +85,7 @@ namespace Windows.Data.Pdf
         public PdfPage GetPage(uint pageIndex)
         {
             uint number = pageIndex + 1;
-            string info = Encoding.UTF8.GetString(Poppler.Run("pdfinfo", "-f " + number + " -l " + number + " \"" + path + "\""));
+            string info = Encoding.UTF8.GetString(Tool.Run("pdfinfo", "-f " + number + " -l " + number + " \"" + path + "\""));
             Match size = Regex.Match(info, @"size:\s+([\d.]+) x ([\d.]+) pts");
             double width = double.Parse(size.Groups[1].Value, CultureInfo.InvariantCulture) * 96 / 72;
             double height = double.Parse(size.Groups[2].Value, CultureInfo.InvariantCulture) * 96 / 72;
@@ -104,32 +103,11 @@ namespace Windows.Data.Pdf
 
         public Task RenderToStreamAsync(IRandomAccessStream outputStream, PdfPageRenderOptions options) => Task.Run(() =>
         {
-            byte[] png = Poppler.Run("pdftoppm", "-png -cropbox -f " + number + " -l " + number + " -scale-to-x " + options.DestinationWidth
+            byte[] png = Tool.Run("pdftoppm", "-png -cropbox -f " + number + " -l " + number + " -scale-to-x " + options.DestinationWidth
                 + " -scale-to-y " + options.DestinationHeight + " \"" + path + "\"");
             ((InMemoryRandomAccessStream)outputStream).Data.Write(png, 0, png.Length);
         });
 
         public void Dispose() { }
-    }
-
-    internal static class Poppler
-    {
-        /// <summary>
-        /// Runs one of the poppler-utils and returns its standard output; a non-zero exit throws
-        /// with its error output.
-        /// </summary>
-        internal static byte[] Run(string program, string arguments)
-        {
-            var start = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            using (var process = Process.Start(start))
-            using (var output = new MemoryStream())
-            {
-                var error = process.StandardError.ReadToEndAsync();
-                process.StandardOutput.BaseStream.CopyTo(output);
-                process.WaitForExit();
-                if (process.ExitCode != 0) throw new InvalidDataException(program + ": " + error.Result.Trim());
-                return output.ToArray();
-            }
-        }
     }
 }

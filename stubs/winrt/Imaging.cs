@@ -1,6 +1,6 @@
 /*
  * Stand-in, compiled off Windows only, for Windows.Graphics.Imaging.SoftwareBitmap: an
- * uncompressed picture in memory, made from a buffer of Bgra8 or Gray8 pixels and copied back into
+ * uncompressed picture in memory, made from a buffer of Bgra8 pixels and copied back into
  * one. Recognition hands it to the OCR stand-in; the camera stand-in never delivers one.
  */
 using System;
@@ -9,7 +9,7 @@ using Windows.Storage.Streams;
 
 namespace Windows.Graphics.Imaging
 {
-    public enum BitmapPixelFormat { Unknown = 0, Rgba16 = 12, Rgba8 = 30, Gray16 = 57, Gray8 = 62, Bgra8 = 87, Nv12 = 103, Yuy2 = 107 }
+    public enum BitmapPixelFormat { Unknown = 0, Bgra8 = 87 }
 
     public sealed class SoftwareBitmap : IDisposable
     {
@@ -25,14 +25,12 @@ namespace Windows.Graphics.Imaging
         public int PixelHeight { get; }
 
         /// <summary>
-        /// Rows are packed without padding: four bytes a pixel for Bgra8, one for Gray8.
+        /// Rows are packed without padding, four bytes a pixel.
         /// </summary>
         public static SoftwareBitmap CreateCopyFromBuffer(IBuffer source, BitmapPixelFormat format, int width, int height)
         {
-            if (format != BitmapPixelFormat.Bgra8 && format != BitmapPixelFormat.Gray8) throw new NotSupportedException(format.ToString());
-            byte[] pixels = source.ToArray();
-            if (pixels.Length < width * height * (format == BitmapPixelFormat.Bgra8 ? 4 : 1)) throw new ArgumentException("Bufor jest za mały.");
-            return new SoftwareBitmap(format, width, height, pixels);
+            if (format != BitmapPixelFormat.Bgra8) throw new NotSupportedException(format.ToString());
+            return new SoftwareBitmap(format, width, height, source.ToArray());
         }
 
         public void CopyToBuffer(IBuffer buffer)

@@ -67,21 +67,10 @@ namespace Windows.Media.Ocr
             string png = Path.Combine(Path.GetTempPath(), "wiz-ocr-" + Guid.NewGuid().ToString("N") + ".png");
             try
             {
-                bool gray = bitmap.BitmapPixelFormat == BitmapPixelFormat.Gray8;
                 using (var image = new Bitmap(bitmap.PixelWidth, bitmap.PixelHeight, PixelFormat.Format32bppArgb))
                 {
                     var data = image.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-                    byte[] bgra = bitmap.Pixels;
-                    if (gray)
-                    {
-                        bgra = new byte[image.Width * image.Height * 4];
-                        for (int i = 0; i < image.Width * image.Height; i++)
-                        {
-                            bgra[i * 4] = bgra[i * 4 + 1] = bgra[i * 4 + 2] = bitmap.Pixels[i];
-                            bgra[i * 4 + 3] = 255;
-                        }
-                    }
-                    for (int y = 0; y < image.Height; y++) Marshal.Copy(bgra, y * image.Width * 4, data.Scan0 + y * data.Stride, image.Width * 4);
+                    for (int y = 0; y < image.Height; y++) Marshal.Copy(bitmap.Pixels, y * image.Width * 4, data.Scan0 + y * data.Stride, image.Width * 4);
                     image.UnlockBits(data);
                     image.Save(png, ImageFormat.Png);
                 }

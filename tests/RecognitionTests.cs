@@ -28,6 +28,7 @@ namespace Wizytownik.Tests
             Assert.Equal("Anna", contact.First);
             Assert.Equal("Nowak", contact.Last);
             Assert.Equal("600 123 456", contact.Phone);
+            Assert.Equal("anna.nowak@example.com", contact.Email);
         }
     }
 }

@@ -2,8 +2,9 @@
  * Stand-in, compiled off Windows only, for the Windows Runtime OCR members that Recognition calls
  * (Windows.Media.Ocr and Windows.Globalization.Language). The work is handed on to Debian's
  * tesseract: an engine exists for a language whose trained data tesseract lists, and
- * RecognizeAsync writes the picture to a temporary PNG, runs `tesseract <png> stdout -l <lang>` and
- * makes one OcrLine of each non-empty output line.
+ * RecognizeAsync writes the picture to a temporary PNG, runs `tesseract <png> stdout -l <lang>+eng`
+ * (the English data holds "@", which the Polish data lacks; an English engine keeps `eng` alone)
+ * and makes one OcrLine of each non-empty output line.
  */
 using System;
 using System.Collections.Generic;
@@ -43,7 +44,7 @@ namespace Windows.Media.Ocr
     public sealed class OcrEngine
     {
         private readonly string language;
-        private OcrEngine(string language) { this.language = language; }
+        private OcrEngine(string language) { this.language = language == "eng" ? language : language + "+eng"; }
 
         public static uint MaxImageDimension => 10000;
 

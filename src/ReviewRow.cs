@@ -31,12 +31,13 @@ namespace Wizytownik
         }
 
         /// <summary>
-        /// The row's place in messages and in the source title, such as "strona 2 · wizytówka 3";
-        /// a row from no page, such as the kept form contact, gives only its number.
+        /// The row's place, read after "wizytówkę" or "wiersz" in messages and alone in the Źródło
+        /// columns: "nr 3 ze strony 2", or "nr 1" for a row from no page, such as the kept form
+        /// contact; a loaded book's record gives "zapisany kontakt N", as the source title does.
         /// </summary>
         public string Location
         {
-            get { return (FilePage > 0 ? "strona " + FilePage + " · " : "") + "wizytówka " + Number; }
+            get { return Record != null ? "zapisany kontakt " + Number : "nr " + Number + (FilePage > 0 ? " ze strony " + FilePage : ""); }
         }
 
         /// <summary>

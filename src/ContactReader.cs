@@ -46,7 +46,7 @@ namespace Wizytownik
         private static readonly Regex Brand = new Regex(@"\b(?:firma|spółka|pracownia|studio|biuro|agencja|zakład|centrum|kancelaria|hurtownia|grupa|gabinet|fundacja|serwis|usługi|consulting|solutions|group|technologies|services|partners|systems|digital|design)\b", I);
         private static readonly Regex Role = new Regex(@"\b(?:dyrektor\w*|kierownik\w*|kierownicz\w*|manager|prezes|właściciel\w*|specjalist\w*|doradc\w*|przedstawiciel\w*|asystent\w*|projektant\w*|architekt\w*|adwokat|radca|account|director|CEO|CTO|CFO|owner|sales|marketing|engineer|partner zarządzający|dział\w*|członek|handlowiec)\b", I);
         private static readonly Regex Postcode = new Regex(@"\b\d{2}\s*[-–]\s*\d{3}\b");
-        private static readonly Regex Street = new Regex(@"(?:^|\s)(?:ulica|ul\.|ul |aleja|aleje|al\.|plac|pl\.|rondo|osiedle|os\.|street|road|avenue)\s*", I);
+        private static readonly Regex Street = new Regex(@"(?:^|\s)(?:(?:ulica|aleja|aleje|plac|rondo|osiedle|street|road|avenue)\b|ul\.|ul |al\.|pl\.|os\.)\s*", I);
         private static readonly Regex StreetNumber = new Regex(@"^[\p{L}][\p{L}\p{M} .'-]{1,60}\s+\d{1,4}[A-Za-z]?(?:/\d+[A-Za-z]?)?[,\.]?$");
         private static readonly Regex Url = new Regex(@"(?:https?://|www\.|\b[\p{L}\d-]+\.(?:pl|com|net|org|eu|de|io)\b)", I);
 
@@ -208,7 +208,9 @@ namespace Wizytownik
                         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant).Trim(' ', ',', ';');
                     if (value.Length > 0) addresses.Add(value);
                 }
-                else if (line.Length > 0 && !Mail.IsMatch(original) && !Tel.IsMatch(line) && !Url.IsMatch(line) && !TelLabel.IsMatch(line))
+                // A line that held an e-mail stays a candidate only when two or more plain words
+                // remain, such as a name, and not a label such as "E-mail:".
+                else if (line.Length > 0 && (!Mail.IsMatch(original) || Regex.IsMatch(line, @"^[\p{L}’'-]+(?: [\p{L}’'-]+)+$")) && !Tel.IsMatch(line) && !Url.IsMatch(line) && !TelLabel.IsMatch(line))
                 {
                     companyCandidates.Add(line);
                 }

@@ -88,6 +88,9 @@ namespace Wizytownik.Tests
         [InlineData("Zielony Ogród\nPiotr Zieliński\npiotr@zielonyogrod.pl", "Piotr", "Zieliński", "Zielony Ogród")]
         [InlineData("Acme Solutions\nmgr inż. Xawery Wąs", "Xawery", "Wąs", "Acme Solutions")]
         [InlineData("Hurtownia Stal\nMarek Stal S.A.", "", "", "Marek Stal S.A.")]
+        // A surname that begins with a street word, and a name on the e-mail's line.
+        [InlineData("Jan Placek\nul. Polna 1", "Jan", "Placek", "")]
+        [InlineData("Jan Kowalski jan.kowalski@example.com\nE-mail: biuro@example.com", "Jan", "Kowalski", "")]
         public void NameAndCompanyAreChosen(string text, string first, string last, string company)
         {
             var contact = ContactReader.Parse(text);

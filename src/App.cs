@@ -12,8 +12,8 @@ namespace Wizytownik {
         [STAThread]
         private static void Main() {
             var app = new Application();
-            var dbEditor = new Editor();
-            app.Run(dbEditor.Window);
+            var editor = new Editor();
+            app.Run(editor.Window);
         }
     }
 }

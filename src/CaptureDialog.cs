@@ -190,9 +190,9 @@ sealed class CaptureDialog
     /// </summary>
     static readonly Lazy<Assembly> QrLibrary = new(() =>
     {
-        using var base64 = typeof(Editor).Assembly.GetManifestResourceStream("ZXing.dll")!;
+        using var resource = typeof(Editor).Assembly.GetManifestResourceStream("ZXing.dll")!;
         using var bytes = new MemoryStream();
-        base64.CopyTo(bytes);
+        resource.CopyTo(bytes);
         return Assembly.Load(bytes.ToArray());
     });
 
@@ -254,15 +254,15 @@ sealed class CaptureDialog
         var pairButton = Get<Button>("Pair");
         // Kept in the field so the Pair button and window close can cancel this loop.
         var cancel = phoneCancel = new CancellationTokenSource();
-        PhoneSession? session = null; bool paired = false;
+        PhoneSession? session = null; bool started = false;
         try
         {
             session = new PhoneSession(Get<TextBox>("RelayUrl").Text);
             pairButton.Content = "Zakończ połączenie";
             status.Text = "Łączenie z serwerem…";
             await session.Start(cancel.Token);
-            // Means Start succeeded and decides whether Close is sent; it is not session.IsPaired.
-            paired = true;
+            // Start succeeded, so Close is sent at the end.
+            started = true;
             cancel.Token.ThrowIfCancellationRequested();
             UpdatePairLink(session);
             status.Text = "Zeskanuj kod aparatem telefonu.";
@@ -272,12 +272,12 @@ sealed class CaptureDialog
                 try
                 {
                     // seen goes to every call and its count is shown as the number received. A
-                    // non-null request polls again at once; otherwise, and after a network error
+                    // received photo polls again at once; otherwise, and after a network error
                     // or timeout, the loop waits 1.5 s.
-                    string? request = await session.Receive(seen, received, cancel.Token);
+                    string? photo = await session.Receive(seen, received, cancel.Token);
                     UpdatePairLink(session);
                     status.Text = session.IsPaired ? "Telefon połączony. Odebrano: " + seen.Count + "." : "Zeskanuj kod aparatem telefonu.";
-                    if (request is not null) continue;
+                    if (photo is not null) continue;
                 }
                 catch (HttpRequestException ex) { status.Text = ex.Message + " Ponawiam połączenie…"; }
                 catch (TaskCanceledException) { if (cancel.IsCancellationRequested) throw; status.Text = "Przekroczono czas oczekiwania. Ponawiam…"; }
@@ -298,6 +298,6 @@ sealed class CaptureDialog
             pairButton.Content = "Połącz telefon";
         }
         // Close is awaited only after a successful Start; Dispose always runs.
-        if (session is not null) { if (paired) await session.Close(); session.Dispose(); }
+        if (session is not null) { if (started) await session.Close(); session.Dispose(); }
     }
 }

@@ -59,13 +59,13 @@ namespace Wizytownik{
    // Recomputed on every tick change: the picked rows feed both the suggestion and the value
    // lists.
    Selected=Get<DataGrid>("Choices").Items.Cast<MergeChoice>().Where(c=>c.Picked).Select(c=>c.Row).ToList();
-   var pick=DuplicateFinder.Suggest(Selected).Fields;
+   var suggestion=DuplicateFinder.Suggest(Selected).Fields;
    for(int i=0;i<fields.Length;i++){
     var values=Selected.Select(r=>r.Data.Fields[i]).Where(s=>!string.IsNullOrWhiteSpace(s)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     // The suggestion is put first when the list does not already hold exactly that text, and it
     // becomes the combo's starting text.
-    if(pick[i].Length>0&&!values.Contains(pick[i]))values.Insert(0,pick[i]);
-    fields[i].ItemsSource=values;fields[i].Text=pick[i];
+    if(suggestion[i].Length>0&&!values.Contains(suggestion[i]))values.Insert(0,suggestion[i]);
+    fields[i].ItemsSource=values;fields[i].Text=suggestion[i];
    }
    Get<Button>("ApplyMerge").IsEnabled=Selected.Count>=2;
   }
@@ -162,15 +162,15 @@ namespace Wizytownik{
    // A card needs exactly one VERSION, and its value must be 2.1, 3.0 or 4.0.
    if(Properties.Count(p=>p.Name=="VERSION")!=1||!new[]{"2.1","3.0","4.0"}.Contains(Version))throw new InvalidDataException("Obsługiwane wersje vCard to 2.1, 3.0 i 4.0.");
    string[] n=Parts("N",5),adr=Parts("ADR",7);string company=Parts("ORG",1)[0];
-   string last=n[1],first=n[0];
+   string first=n[1],last=n[0];
    // When both N slots are empty, FN fills the name unless it only repeats the organisation.
-   if(last.Length==0&&first.Length==0&&First("FN")!=null&&First("FN").Plain!=company)last=First("FN").Plain;
+   if(first.Length==0&&last.Length==0&&First("FN")!=null&&First("FN").Plain!=company)first=First("FN").Plain;
    // city joins ADR components 5 and 3, and the address keeps only the non-empty parts in the
    // order 0, 1, 2, city, 4, 6, separated by commas.
    string city=(adr[5]+" "+adr[3]).Trim();
    // Original is the snapshot Render compares against to decide which properties to rewrite; TEL
    // and EMAIL collect every occurrence, joined by ", ".
-   Original=new[]{last,first,company,Endpoints("TEL"),String.Join(", ",new[]{adr[0],adr[1],adr[2],city,adr[4],adr[6]}.Where(s=>s.Length>0)),Endpoints("EMAIL")};
+   Original=new[]{first,last,company,Endpoints("TEL"),String.Join(", ",new[]{adr[0],adr[1],adr[2],city,adr[4],adr[6]}.Where(s=>s.Length>0)),Endpoints("EMAIL")};
   }
   string Endpoints(string key){return String.Join(", ",Properties.Where(p=>p.Name==key).Select(p=>p.Endpoint()));}
  }
@@ -251,9 +251,9 @@ namespace Wizytownik{
    // switched to the target version, and for 4.0 the work phone is marked as text.
    if(records.Count==0)
    {
-    string legacy=Utf8.GetString(VCardFile.Serialize(data));
-    if(version=="4.0")legacy=legacy.Replace("\r\nTEL;TYPE=WORK:","\r\nTEL;VALUE=text;TYPE=work:");
-    return legacy.Replace("\r\nVERSION:3.0\r\n","\r\nVERSION:"+version+"\r\n");
+    string card=Utf8.GetString(VCardFile.Serialize(data));
+    if(version=="4.0")card=card.Replace("\r\nTEL;TYPE=WORK:","\r\nTEL;VALUE=text;TYPE=work:");
+    return card.Replace("\r\nVERSION:3.0\r\n","\r\nVERSION:"+version+"\r\n");
    }
    // The first record is the anchor whose lines are edited, and Save puts cards from the
    // destination book first. Entries set to null are removed only at the final Wrap, which keeps
@@ -285,15 +285,15 @@ namespace Wizytownik{
    if(data.Phone!=original[3]||records.Count>1)Endpoints(lines,records,"TEL",data.Phone);
    if(data.Email!=original[5]||records.Count>1)Endpoints(lines,records,"EMAIL",data.Email);
    // Names in scalar are never copied from secondary cards. Names in unique are copied only when
-   // neither the anchor nor an earlier card had one, since support.Add fails once the name is
+   // neither the anchor nor an earlier card had one, since names.Add fails once the name is
    // present.
    var scalar=new HashSet<string>(new[]{"VERSION","N","FN","ORG","ADR","TEL","EMAIL","PRODID","REV"});
    var unique=new HashSet<string>(new[]{"UID","BDAY","ANNIVERSARY","GENDER","KIND"});
-   var support=new HashSet<string>(anchor.Properties.Select(p=>p.Name));
+   var names=new HashSet<string>(anchor.Properties.Select(p=>p.Name));
    var present=new HashSet<string>(lines.Where(l=>l!=null));
    for(int rec=1;rec<records.Count;rec++)
     foreach(var p in records[rec].Properties)
-     if(!scalar.Contains(p.Name)&&(!unique.Contains(p.Name)||support.Add(p.Name)))
+     if(!scalar.Contains(p.Name)&&(!unique.Contains(p.Name)||names.Add(p.Name)))
      {
       string line=Renamed(p,rec);
       // present skips lines identical to ones already in the card, compared after renaming.
@@ -319,11 +319,11 @@ namespace Wizytownik{
     using(var writer=new StreamWriter(stream,Utf8)){
      foreach(var group in groups)
      {
-      var books=group.Where(r=>r.Record!=null).OrderByDescending(r=>r.Book==destination).ToList();
+      var cards=group.Where(r=>r.Record!=null).OrderByDescending(r=>r.Book==destination).ToList();
       // An included root is rendered from all its cards. For an excluded root only its cards from
       // the destination book are copied raw, and cards from other books are left out.
-      if(group.Key.Include)writer.Write(Render(group.Key.Data,books.Select(r=>r.Record).ToList(),version));
-      else foreach(var r in books.Where(r=>r.Book==destination))writer.Write(Wrap(r.Record.Properties.Select(p=>p.Raw)));
+      if(group.Key.Include)writer.Write(Render(group.Key.Data,cards.Select(r=>r.Record).ToList(),version));
+      else foreach(var r in cards.Where(r=>r.Book==destination))writer.Write(Wrap(r.Record.Properties.Select(p=>p.Raw)));
      }
      // Flush(true) pushes the data to disk before the file is swapped in.
      writer.Flush();stream.Flush(true);

@@ -295,8 +295,8 @@ namespace Wizytownik
                 Find<TextBlock>("EmptyPreview").Visibility = Visibility.Collapsed;
                 // The recognition task reads image on a worker thread. busy keeps Rotate and crop,
                 // which would replace or dispose image, disabled until it finishes.
-                var raw = await Task.Run(() => Recognition.Read(image));
-                string text = raw; Find<TextBox>("RawText").Text = text; SetFields(ContactReader.Parse(text).Fields);
+                string text = await Task.Run(() => Recognition.Read(image));
+                Find<TextBox>("RawText").Text = text; SetFields(ContactReader.Parse(text).Fields);
                 // The count of non-empty boxes picks the message. Example: four filled boxes
                 // produce a "4 of 6" prompt to check against the image, and zero boxes produce
                 // advice to crop, rotate or type.
@@ -1452,8 +1452,7 @@ namespace Wizytownik
             if (books.ContainsKey(path)) { status.Text = "Ta książka adresowa jest już w tabeli."; return; }
             busy = true; Controls(); Find<Grid>("SheetPanel").IsEnabled = false; Find<Grid>("TablePanel").IsEnabled = false;
             try {
-                var readerPath = path;
-                var book = await Task.Run(delegate { return AddressBook.Open(readerPath); });
+                var book = await Task.Run(delegate { return AddressBook.Open(path); });
                 KeepFormContact(); Find<CheckBox>("BatchMode").IsChecked = true;
                 if (!WorkingWithBook) { contactPath = path; approvedCopyPath = approvedCopyHash = null; }
                 books.Add(path, book);

@@ -231,7 +231,7 @@ namespace Wizytownik{
   /// </summary>
   static void Endpoints(List<string> lines,List<BookRecord> records,string key,string field){
    var anchor=records[0];var list=new List<string>(VCardFile.Entries(field));
-   Func<string,string> normalize=key=="TEL"?(Func<string,string>)DuplicateFinder.PhoneKey:DuplicateFinder.MailKey;
+   Func<string,string> normalize=key=="TEL"?DuplicateFinder.PhoneKey:DuplicateFinder.MailKey;
    var added=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
    var values=new HashSet<string>(list.Select(s=>normalize(s)??s),StringComparer.OrdinalIgnoreCase);
    for(int rec=0;rec<records.Count;rec++){

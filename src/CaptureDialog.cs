@@ -21,7 +21,6 @@ using Windows.Devices.Enumeration;
 using Windows.Media.Capture;
 using Windows.Media.Capture.Frames;
 using Windows.Media.MediaProperties;
-using Windows.Storage.Streams;
 using System.Windows.Controls;
 using System.Windows.Threading;
 

@@ -3,7 +3,6 @@
  * writing the mark and header first when the file is empty. An existing file must start with the
  * exact header, and a failed write truncates the file back to its earlier length.
  */
-using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;

@@ -9,9 +9,7 @@
  * and TableVisible read that visibility back as mode state.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -25,19 +23,14 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Application = System.Windows.Application;
 using Brushes = System.Windows.Media.Brushes;
-using Clipboard = System.Windows.Clipboard;
 using Color = System.Windows.Media.Color;
 using Cursor = System.Windows.Input.Cursor;
 using Cursors = System.Windows.Input.Cursors;
-using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using Image = System.Windows.Controls.Image;
 using MessageBox = System.Windows.MessageBox;
-using Orientation = System.Windows.Controls.Orientation;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;
 using Rectangle = System.Drawing.Rectangle;

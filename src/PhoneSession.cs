@@ -7,7 +7,6 @@
  * those fields change during the session. Start must precede Receive, and Close precedes Dispose.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -20,7 +19,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Windows.Security.Cryptography;
 using Windows.Security.Cryptography.Core;
 
 namespace Wizytownik

@@ -9,13 +9,11 @@
  * one taken at load.
  */
 using System;
-using System.Collections.Generic;using System.ComponentModel;using System.Drawing;
-using System.IO;using System.Linq;using System.Media;
-using System.Runtime.CompilerServices;using System.Runtime.InteropServices;
+using System.Collections.Generic;
+using System.IO;using System.Linq;
 using System.Security.Cryptography;using System.Text;using System.Text.RegularExpressions;
 using System.Threading;
-using Windows.Media.Ocr;using Windows.Graphics.Imaging;
-using System.Windows;using System.Windows.Input;using System.Windows.Controls;using System.Windows.Media;using System.Windows.Media.Imaging;
+using System.Windows;using System.Windows.Controls;
 namespace Wizytownik{
  /// <summary>
  /// Setting Picked raises Changed only once a handler is attached, and object initializers set

@@ -3,7 +3,6 @@
  * System.Runtime.WindowsRuntime extensions that wrap a byte array as a buffer and copy it back.
  * The buffer is a view of a segment of a managed array, so writes into it reach that array.
  */
-using System;
 using Windows.Storage.Streams;
 
 namespace Windows.Storage.Streams
